@@ -119,9 +119,9 @@ public static class Program
 
     public static void Install(string path, bool integrate)
     {
-        var target = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
-        // Trimming the separator makes "C:\" compare equal to its root, so a drive root is
-        // refused.
+        var target = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+        // A trailing separator is trimmed except on a root ("C:\", "/"), which then compares equal
+        // to its own root, so a drive root is refused.
         if (target == Path.GetPathRoot(target)) throw new IOException("Không thể cài vào thư mục gốc.");
         // An existing folder is replaced only if it holds the marker or the app executable.
         if (Directory.Exists(target) && !File.Exists(Path.Combine(target, Marker)) && !File.Exists(Path.Combine(target, Exe))) throw new IOException("Thư mục đích đã tồn tại và không phải bản cài Overlay Native.");

@@ -506,7 +506,7 @@ public partial class MainWindow
             // the new server state.
             var response = await api.SendRoute("garageStore", "/api/user/garage/store", new { });
             status.Text = JsonExtensions.Text(response, "message");
-            await LoadGarage203(rows);
+            await LoadGarage(rows);
         }));
         var slay = AsyncButton("Slay Dino hiện tại", async () =>
         {
@@ -514,16 +514,16 @@ public partial class MainWindow
                 return;
             var response = await api.SendRoute("dinoKill", "/app/api/user/dino/kill", new { });
             status.Text = JsonExtensions.Text(response, "message");
-            await LoadGarage203(rows);
+            await LoadGarage(rows);
         });
         slay.Background = B("#351B1B");
         slay.Foreground = B("#F48781");
         actions.Children.Add(slay);
-        actions.Children.Add(AsyncButton("↻ Làm mới", async () => await LoadGarage203(rows)));
+        actions.Children.Add(AsyncButton("↻ Làm mới", async () => await LoadGarage(rows)));
         panel.Children.Add(actions);
         panel.Children.Add(rows);
         // The first load is started without being awaited. When signed out, no request is sent.
-        if (api.Authenticated) LoadGarage203(rows); else rows.Children.Add(Label("Đăng nhập Steam để xem Garage.", 14, false, "#87978E"));
+        if (api.Authenticated) LoadGarage(rows); else rows.Children.Add(Label("Đăng nhập Steam để xem Garage.", 14, false, "#87978E"));
         return Scroll(panel);
     }
 }

@@ -42,13 +42,13 @@ public partial class MainWindow
             var statsPanel = new StackPanel();
             // Growth is drawn against a maximum of 1, so the bar expects a fraction here rather
             // than a percent.
-            statsPanel.Children.Add(StatBar("Growth", JNum(p, new[] { "growth" }), 1, "#8BCF39", true));
-            statsPanel.Children.Add(StatBar("Health", JNum(p, new[] { "health" }), JNum(p, new[] { "maxHealth" }), "#FF5964", false));
-            statsPanel.Children.Add(StatBar("Hunger", JNum(p, new[] { "hunger" }), JNum(p, new[] { "maxHunger" }), "#FFAE18", false));
-            statsPanel.Children.Add(StatBar("Thirst", JNum(p, new[] { "thirst" }), JNum(p, new[] { "maxThirst" }), "#13B9FF", false));
+            Stat203(statsPanel, "Growth", JNum(p, new[] { "growth" }), 1, "#8BCF39", true);
+            Stat203(statsPanel, "Health", JNum(p, new[] { "health" }), JNum(p, new[] { "maxHealth" }), "#FF5964", false);
+            Stat203(statsPanel, "Hunger", JNum(p, new[] { "hunger" }), JNum(p, new[] { "maxHunger" }), "#FFAE18", false);
+            Stat203(statsPanel, "Thirst", JNum(p, new[] { "thirst" }), JNum(p, new[] { "maxThirst" }), "#13B9FF", false);
             // Stamina is optional; its bar is added only when the value exists, unlike the other
             // stats, which always draw.
-            if (JNum(p, new[] { "stamina" }) is not null) statsPanel.Children.Add(StatBar("Stamina", JNum(p, new[] { "stamina" }), JNum(p, new[] { "maxStamina" }), "#A985FF", false));
+            if (JNum(p, new[] { "stamina" }) is not null) Stat203(statsPanel, "Stamina", JNum(p, new[] { "stamina" }), JNum(p, new[] { "maxStamina" }), "#A985FF", false);
             var statsCard = Card(statsPanel, 16, "#111721");
             Grid.SetColumn(statsCard, 1);
             dinoGrid.Children.Add(statsCard);
@@ -74,13 +74,13 @@ public partial class MainWindow
             detailGrid.Children.Add(Card(nutrients, 13, "#111A16"));
             var mutations = new StackPanel();
             mutations.Children.Add(Label("Mutations", 16, true, "#E4EBE2"));
-            mutations.Children.Add(Label(MutationSummary(p), 12, false, "#C7D2CB"));
+            mutations.Children.Add(Label(Mutations203(p), 12, false, "#C7D2CB"));
             var mutationCard = Card(mutations, 13, "#111A16");
             Grid.SetColumn(mutationCard, 1);
             detailGrid.Children.Add(mutationCard);
             playerPanel.Children.Add(detailGrid);
 
-            playerPanel.Children.Add(PrimeCard(p, false));
+            playerPanel.Children.Add(Prime203Card(p));
         }
         catch (Exception ex) { if (current == "Dinosaur") { playerPanel.Children.Clear(); playerPanel.Children.Add(Label("Không tải được Your Dino · " + ex.Message, 14, false, "#E8A29C")); } }
     }
@@ -139,8 +139,8 @@ public partial class MainWindow
                     info.Children.Add(Label((species.Length > 0 ? species : "Dinosaur"), 19, true, "#C6ED81"));
                     if (name.Length > 0) info.Children.Add(Label(name, 11, false, "#97A99F"));
                     info.Children.Add(Label(growth, 13, true, "#E4EBE2"));
-                    info.Children.Add(Label("Mutations · " + MutationSummary(d), 11, false, "#AEBBB3"));
-                    info.Children.Add(PrimeCard(d, true));
+                    info.Children.Add(Label("Mutations · " + Mutations203(d), 11, false, "#AEBBB3"));
+                    info.Children.Add(Prime203Card(d));
                     var actions = new WrapPanel();
                     // The id is escaped before being placed in the path, so ids with slashes or
                     // spaces stay a single path segment.
@@ -202,9 +202,9 @@ public partial class MainWindow
     private UIElement Feed(bool leaderboard)
     {
         var body = new StackPanel();
-        // The search filter matches killer or victim case-insensitively; an empty query skips
-        // filtering, so the same loader serves both feeds.
-        async Task load(string q = "") { body.Children.Clear(); try { var rows = await api.Rows(leaderboard ? WebDataSource.Leaderboard : WebDataSource.Killfeed); if (q.Length > 0) rows = rows.Where(r => r.Text("killer").Contains(q, StringComparison.OrdinalIgnoreCase) || r.Text("victim").Contains(q, StringComparison.OrdinalIgnoreCase)).ToList(); FeedRows(body, rows); } catch(Exception ex) { body.Children.Add(Label(ex.Message,13,false,"#E8A29C")); } }
+        // RenderLeaderboardPage serves both feeds: it clears body, fetches the feed in full and
+        // draws it, starting with all species on the leaderboard.
+        Task load() => RenderLeaderboardPage(body, leaderboard, "");
         var p = Panel(leaderboard ? "Leaderboard" : "Killfeed", leaderboard ? "Xếp hạng người chơi theo dữ liệu server." : "Sự kiện hạ gục trực tiếp từ game."); p.Children.Add(body);
         // Loading starts without awaiting; load catches its own errors and shows them in body.
         _ = load(); return Scroll(p);

@@ -45,7 +45,7 @@ public partial class MainWindow
             // The state is copied into a mutable JsonObject so the sliders and text boxes below
             // can edit it; the preset writes this edited copy.
             var state = JsonNode.Parse(s.GetRawText())!.AsObject();
-            RenderSkinColors(host, state);
+            RenderBodyColors(host, state);
             var actions = new WrapPanel { Margin = new Thickness(2, 12, 2, 4) };
             var preview = new Button { Content = "Preview (tạm khóa)", IsEnabled = false };
             var apply = new Button { Content = "Apply (tạm khóa)", IsEnabled = false };
@@ -67,7 +67,7 @@ public partial class MainWindow
     /// Adds an RGB preview swatch, three sliders for the body colour and editors for all other raw
     /// fields. Every change is written straight into state.
     /// </summary>
-    private static void RenderSkinColors(StackPanel host, JsonObject state)
+    private static void RenderBodyColors(StackPanel host, JsonObject state)
     {
         var swatch = new Border { Width = 220, Height = 220, Margin = new Thickness(0, 0, 0, 8) };
         var card = new StackPanel();

@@ -198,3 +198,8 @@ public static class JsonExtensions
     /// </summary>
     public static bool Yes(this JsonElement p, string key) => p.ValueKind == JsonValueKind.Object && p.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.True;
 }
+
+/// <summary>A world position in centimetres with an optional label (pins, POI search, trail).</summary>
+public sealed record MapPoint(double X, double Y, string Name = "");
+/// <summary>The signed-in player's position in world centimetres and facing in degrees.</summary>
+public sealed record PlayerState(double X, double Y, double Z, double? Yaw);
