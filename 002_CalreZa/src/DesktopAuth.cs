@@ -11,7 +11,7 @@ namespace CalreZa;
 
 public static class DesktopAuth
 {
-    private const string Origin = "https://community-portal.example";
+    private static string Origin => ApiService.Origin;
     private const string OpenIdNs = "http://specs.openid.net/auth/2.0";
     private const string Identifier = "http://specs.openid.net/auth/2.0/identifier_select";
     /// <summary>
