@@ -18,7 +18,7 @@ public static class Program
     private const string Product = "THE-ISLE-FENDAFEN-Overlay-Native";
     private const string Exe = Product + ".exe";
     private const string Marker = "installed-files.json";
-    private const string PayloadSha256 = "1bacb990c055cd93209c0504cf81ad77145f5944fbedb05602c50aea1b1c1f45";
+    private const string PayloadSha256 = "93bd9141c58ddb55b6b124a9633dc36ade658ec2e9def7b9a5253bb51837c1e6";
     private static string RegistryPath => @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Product;
 
     [STAThread]
