@@ -18,7 +18,7 @@ public static class Program
     private const string Product = "THE-ISLE-FENDAFEN-Overlay-Native";
     private const string Exe = Product + ".exe";
     private const string Marker = "installed-files.json";
-    private const string PayloadSha256 = "93bd9141c58ddb55b6b124a9633dc36ade658ec2e9def7b9a5253bb51837c1e6";
+    private const string PayloadSha256 = "178965b43bd36e9736c4c52f0b44c82528652866953fd5b440c32230dd3976ab";
     private static string RegistryPath => @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Product;
 
     [STAThread]
