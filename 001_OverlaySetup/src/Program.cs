@@ -18,7 +18,7 @@ public static class Program
     private const string Product = "THE-ISLE-FENDAFEN-Overlay-Native";
     private const string Exe = Product + ".exe";
     private const string Marker = "installed-files.json";
-    private const string PayloadSha256 = "178965b43bd36e9736c4c52f0b44c82528652866953fd5b440c32230dd3976ab";
+    private const string PayloadSha256 = "0bb1f4e3cb7bdf535484f651f9fac02f55ab4f2190709028ac7e8cb146a5bbc0";
     private static string RegistryPath => @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Product;
 
     [STAThread]

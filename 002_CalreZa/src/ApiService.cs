@@ -95,11 +95,10 @@ public sealed class ApiService
         if (root.TryGetProperty("online", out var online)) { if (online.ValueKind != JsonValueKind.True) return null; }
         else if (DateTimeOffset.TryParse(root.Text("lastHeartbeat"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var beat) && now - beat > TimeSpan.FromSeconds(60)) return null;
         if (root.TryGetProperty("hasPosition", out var has) && has.ValueKind == JsonValueKind.False) return null;
-        if (!root.TryGetProperty("player", out var p) || !Number(p, "posX", out var x) || !Number(p, "posY", out var y) || !Number(p, "posZ", out var z)) return null;
+        if (!root.TryGetProperty("player", out var p) || !p.TryNumber("posX", out var x) || !p.TryNumber("posY", out var y) || !p.TryNumber("posZ", out var z)) return null;
         var scale = centimetres ? 1 : 100;
-        return new PlayerState(y * scale, x * scale, z * scale, Number(p, "yaw", out var yaw) ? yaw : null);
+        return new PlayerState(y * scale, x * scale, z * scale, p.TryNumber("yaw", out var yaw) ? yaw : null);
     }
-    static bool Number(JsonElement p, string key, out double n) { n = 0; return p.ValueKind == JsonValueKind.Object && p.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out n) && double.IsFinite(n); }
 }
 
 public static class AgentApiClient
