@@ -18,7 +18,7 @@ public static class Program
     private const string Product = "THE-ISLE-FENDAFEN-Overlay-Native";
     private const string Exe = Product + ".exe";
     private const string Marker = "installed-files.json";
-    private const string PayloadSha256 = "0bb1f4e3cb7bdf535484f651f9fac02f55ab4f2190709028ac7e8cb146a5bbc0";
+    private const string PayloadSha256 = "fdd081e1f23e2f9058aae3a9b15941886bd118326b691c4e8b4170015c19c2d8";
     private static string RegistryPath => @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Product;
 
     [STAThread]

@@ -104,14 +104,15 @@ public partial class MainWindow
     private async Task LoadGarage(StackPanel rows)
     {
         // Rows are cleared before the await, so the list is empty while the dashboard loads and
-        // stale cards cannot be clicked.
+        // stale cards cannot be clicked, and again after it, so that of two reloads that overlap
+        // only the last to arrive is drawn.
         rows.Children.Clear();
         try
         {
             // This check repeats the one in Garage because refresh buttons and post-action reloads
             // call this method directly.
             if (!api.Authenticated || Config.AuthMode != "Session") { rows.Children.Add(Label("Đăng nhập Steam để xem Garage.", 14, false, "#97A99F")); return; }
-            var data = await api.Dashboard();
+            var data = await api.Dashboard(); rows.Children.Clear();
             // The header count comes from the array length, while "garageLimit" is shown as the
             // raw text, so a missing limit prints as an empty string after the slash.
             var count = data.TryGetProperty("garage", out var arr) && arr.ValueKind == JsonValueKind.Array ? arr.GetArrayLength() : 0;
@@ -191,9 +192,9 @@ public partial class MainWindow
         row.Children.Add(Card(code, 18, "#111A16"));
         var input = new StackPanel(); input.Children.Add(Label("➜",30,true,"#C6ED81")); input.Children.Add(Label("Teleport tới bạn",18,true,"#E4EBE2"));
         input.Children.Add(Label("Nhập mã 6 số mà bạn của bạn vừa gửi.",11,false,"#97A99F"));
-        var box = new TextBox{ MaxLength=6, FontSize=25, Width=220, HorizontalAlignment=System.Windows.HorizontalAlignment.Left, Margin=new Thickness(3,14,3,10), ToolTip="000000" }; input.Children.Add(box);
+        var box = new TextBox{ MaxLength=11, FontSize=25, Width=220, HorizontalAlignment=System.Windows.HorizontalAlignment.Left, Margin=new Thickness(3,14,3,10), ToolTip="000000" }; input.Children.Add(box);
         // Non-digits are dropped before the length check, so pasted text such as "48 29 13" is
-        // accepted while MaxLength still limits the typed input to six characters. The thrown
+        // accepted; MaxLength leaves room for the spaced form shown, e.g. "4 8 2 9 1 3". The thrown
         // exception is left to AsyncButton to report.
         input.Children.Add(AsyncButton("Dịch chuyển tới bạn", async () => { var six = new string(box.Text.Where(char.IsDigit).Take(6).ToArray()); if(six.Length!=6) throw new InvalidOperationException("Nhập đủ mã 6 số."); if(!Confirm("Dịch chuyển tới người tạo mã này?"))return; var r=await api.Send("/app/api/user/teleport/redeem", new{code=six}); status.Text=string.IsNullOrEmpty(r.Text("message"))?(r.Yes("teleported")?"Đã Teleport thành công.":"Đã gửi lệnh Teleport."):r.Text("message"); }));
         var redeem = Card(input, 18, "#111A16"); Grid.SetColumn(redeem,1); row.Children.Add(redeem); p.Children.Add(row);

@@ -94,7 +94,7 @@ public partial class MainWindow : Window
                 host.Children.Add(Label("", 6, false, "#97A99F"));
                 host.Children.Add(Label("KIỂU / THUỘC TÍNH", 16, true, "#E4EBE2"));
                 var fields = new StackPanel();
-                SkinFields(fields, state, "");
+                SkinFields(fields, state, "", false);
                 host.Children.Add(Card(fields, 16, "#0F1712", "#18271F"));
             }
             catch (Exception ex)
@@ -202,8 +202,9 @@ public partial class MainWindow : Window
         if (fields.Children.Count > 0) { host.Children.Add(Label("KIỂU / THUỘC TÍNH", 16, true, "#E4EBE2")); host.Children.Add(Card(fields, 12, "#111A16")); }
     }
     /// <summary>
-    /// Only keys already in target are updated. A leaf is replaced only when its JSON kind matches,
-    /// so a number never turns into a string. Keys that exist only in source are ignored.
+    /// Only keys already in target are updated. A leaf is replaced only when its JSON kind matches
+    /// (true and false count as one kind), so a number never turns into a string. Keys that exist
+    /// only in source are ignored.
     /// </summary>
     static void MergeSkin(JsonObject target, JsonObject source)
     {
@@ -213,15 +214,16 @@ public partial class MainWindow : Window
         {
             if (!source.TryGetPropertyValue(pair.Key, out var node)) continue;
             if (pair.Value is JsonObject child && node is JsonObject sourceChild) { MergeSkin(child, sourceChild); continue; }
-            if (pair.Value is JsonValue current && node is JsonValue replacement && current.GetValueKind() == replacement.GetValueKind())
+            if (pair.Value is JsonValue current && node is JsonValue replacement && (current.GetValueKind() == replacement.GetValueKind() || (current.GetValueKind() is JsonValueKind.True or JsonValueKind.False) && (replacement.GetValueKind() is JsonValueKind.True or JsonValueKind.False)))
                 target[pair.Key] = replacement.DeepClone();
         }
     }
     /// <summary>
     /// Nested objects are flattened into labels joined with " / ". Edits write straight into the
-    /// owning JsonObject, so the root object always holds the current values.
+    /// owning JsonObject, so the root object always holds the current values. With numbers false the
+    /// top-level numbers get no box, for a caller whose colour editor already edits them.
     /// </summary>
-    static void SkinFields(Panel panel, JsonObject obj, string prefix)
+    static void SkinFields(Panel panel, JsonObject obj, string prefix, bool numbers = true)
     {
         foreach (var pair in obj.ToArray())
         {
@@ -230,7 +232,7 @@ public partial class MainWindow : Window
             if (pair.Value is not JsonValue v) continue;
             switch (v.GetValueKind())
             {
-                case JsonValueKind.Number:
+                case JsonValueKind.Number when numbers || prefix.Length > 0:
                     {
                         var row = new StackPanel { Orientation = Orientation.Horizontal };
                         row.Children.Add(Label(label, 13, false, "#E4EBE2"));
@@ -253,8 +255,7 @@ public partial class MainWindow : Window
     {
         var root = Panel("Edit Skin", "Chỉnh màu theo vùng trên dinosaur hiện tại.");
         // busySkin lets only one Preview, Apply or Revert run at a time. A click on a button that
-        // reads "Cancel" returns early while busySkin is set, so cancel does not get through
-        // during a run.
+        // reads "Cancel" is checked before busySkin, so it cancels the run in flight.
         var shell = new StackPanel(); var notice = Label("Đang tải skin…", 12, false, "#E4EBE2"); JsonObject? state = null, original = null; string species = ""; bool busySkin = false; JsonElement access = default, cap = default;
         var actions = new WrapPanel(); root.Children.Add(actions);
         root.Children.Add(notice); root.Children.Add(shell);
@@ -281,15 +282,16 @@ public partial class MainWindow : Window
         // The same button also acts as Cancel while a load runs. The finally block always restores
         // its caption.
         reload.Click += async (_, _) => { try { if ((string)reload.Content == "Cancel") { api.CancelLongRequests(); reload.Content = "↻ Load Current"; notice.Text = "Huỷ lệnh."; return; } reload.Content = "Cancel"; preview.IsEnabled = false; apply.IsEnabled = false; revert.IsEnabled = false; await Load(); } catch (Exception ex) { notice.Text = ex is HttpRequestException h && h.StatusCode == System.Net.HttpStatusCode.NotFound ? "Backend chưa bật Native Skin." : "Lỗi: " + ex.Message; } finally { reload.Content = "↻ Load Current"; } };
-        preview.Click += async (_, _) => { try { if (busySkin) return; busySkin = true; if ((string)preview.Content == "Cancel") { api.CancelLongRequests(); preview.Content = "Preview"; busySkin = false; return; } preview.Content = "Cancel"; var r = await api.PreviewSkin(JsonSerializer.Serialize(state)); ((TextBlock)notice).Text = r.ToString(); preview.Content = "Preview"; busySkin = false; } catch (Exception ex) { ((TextBlock)notice).Text = (ex is HttpRequestException hh && hh.StatusCode == System.Net.HttpStatusCode.NotFound ? "Backend chưa hỗ trợ Preview." : "Preview lỗi: " + ex.Message) + "\nModel: " + (api.Base + "/api/v1/skin/preview"); preview.Content = "Preview"; } busySkin = false; };
+        preview.Click += async (_, _) => { try { if ((string)preview.Content == "Cancel") { api.CancelLongRequests(); preview.Content = "Preview"; busySkin = false; return; } if (busySkin) return; busySkin = true; preview.Content = "Cancel"; var r = await api.PreviewSkin(JsonSerializer.Serialize(state)); ((TextBlock)notice).Text = r.ToString(); preview.Content = "Preview"; busySkin = false; } catch (Exception ex) { ((TextBlock)notice).Text = (ex is HttpRequestException hh && hh.StatusCode == System.Net.HttpStatusCode.NotFound ? "Backend chưa hỗ trợ Preview." : "Preview lỗi: " + ex.Message) + "\nModel: " + (api.Base + "/api/v1/skin/preview"); preview.Content = "Preview"; } busySkin = false; };
         // cap is captured before the await. When it is not an object or is marked readOnly, the
         // last commit reported by the API is shown in place of the direct reply.
-        apply.Click += async (_, _) => { try { if (busySkin) return; busySkin = true; if ((string)apply.Content == "Cancel") { api.CancelLongRequests(); apply.Content = "Apply"; busySkin = false; return; } apply.Content = "Cancel"; var thisCap = cap; var r = await api.ApplySkin(JsonSerializer.Serialize(state)); if (thisCap.ValueKind != JsonValueKind.Object || (thisCap.TryGetProperty("readOnly", out var ro) && ro.GetBoolean())) { r = api.LastSkinCommit ?? r; } ((TextBlock)notice).Text = r.ToString(); apply.Content = "Apply"; busySkin = false; } catch (Exception ex) { ((TextBlock)notice).Text = (ex is HttpRequestException hh && hh.StatusCode == System.Net.HttpStatusCode.NotFound ? "Backend chưa hỗ trợ Apply." : "Apply lỗi: " + ex.Message) + "\nModel: " + (api.Base + "/api/v1/skin/apply"); apply.Content = "Apply"; } busySkin = false; };
-        revert.Click += async (_, _) => { try { if (busySkin) return; busySkin = true; if ((string)revert.Content == "Cancel") { api.CancelLongRequests(); revert.Content = "Revert"; busySkin = false; return; } revert.Content = "Cancel"; var r = await api.RevertSkin(); ((TextBlock)notice).Text = r.ToString(); revert.Content = "Revert"; busySkin = false; } catch (Exception ex) { ((TextBlock)notice).Text = (ex is HttpRequestException hh && hh.StatusCode == System.Net.HttpStatusCode.NotFound ? "Backend chưa hỗ trợ Revert." : "Revert lỗi: " + ex.Message) + "\nModel: " + (api.Base + "/api/v1/skin/revert"); revert.Content = "Revert"; } busySkin = false; };
-        // The reset re-parses original, so later edits do not change the snapshot.
-        // RenderSkinColors appends to shell without clearing it.
-        reset.Click += (_, _) => { if (original != null) { state = (JsonObject)JsonNode.Parse(original.ToJsonString())!; RenderSkinColors(shell, state); notice.Text="Đã khôi phục lần lấy tải cuối."; } };
-        if (api.Authenticated) _ = Load();
+        apply.Click += async (_, _) => { try { if ((string)apply.Content == "Cancel") { api.CancelLongRequests(); apply.Content = "Apply"; busySkin = false; return; } if (busySkin) return; busySkin = true; apply.Content = "Cancel"; var thisCap = cap; var r = await api.ApplySkin(JsonSerializer.Serialize(state)); if (thisCap.ValueKind != JsonValueKind.Object || (thisCap.TryGetProperty("readOnly", out var ro) && ro.GetBoolean())) { r = api.LastSkinCommit ?? r; } ((TextBlock)notice).Text = r.ToString(); apply.Content = "Apply"; busySkin = false; } catch (Exception ex) { ((TextBlock)notice).Text = (ex is HttpRequestException hh && hh.StatusCode == System.Net.HttpStatusCode.NotFound ? "Backend chưa hỗ trợ Apply." : "Apply lỗi: " + ex.Message) + "\nModel: " + (api.Base + "/api/v1/skin/apply"); apply.Content = "Apply"; } busySkin = false; };
+        revert.Click += async (_, _) => { try { if ((string)revert.Content == "Cancel") { api.CancelLongRequests(); revert.Content = "Revert"; busySkin = false; return; } if (busySkin) return; busySkin = true; revert.Content = "Cancel"; var r = await api.RevertSkin(); ((TextBlock)notice).Text = r.ToString(); revert.Content = "Revert"; busySkin = false; } catch (Exception ex) { ((TextBlock)notice).Text = (ex is HttpRequestException hh && hh.StatusCode == System.Net.HttpStatusCode.NotFound ? "Backend chưa hỗ trợ Revert." : "Revert lỗi: " + ex.Message) + "\nModel: " + (api.Base + "/api/v1/skin/revert"); revert.Content = "Revert"; } busySkin = false; };
+        // The reset re-parses original, so later edits do not change the snapshot. RenderSkinColors
+        // only appends, so the editors after the title and its note are removed first.
+        reset.Click += (_, _) => { if (original != null) { state = (JsonObject)JsonNode.Parse(original.ToJsonString())!; shell.Children.RemoveRange(2, shell.Children.Count - 2); RenderSkinColors(shell, state); notice.Text="Đã khôi phục lần lấy tải cuối."; } };
+        // The first load goes through Load Current's handler, which shows a failure in notice.
+        if (api.Authenticated) reload.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         else notice.Text = "Đăng nhập Steam để xem Edit Skin.";
         return Scroll(root);
     }

@@ -22,11 +22,14 @@ public partial class MainWindow
             // Species is escaped so names with spaces or symbols survive in the query string; an
             // empty species asks the server for all species.
             data = await api.Get(leaderboard ? "/app/api/leaderboard?species=" + Uri.EscapeDataString(species) : "/app/api/killfeed?limit=160");
+            // Cleared again once the data is here, so of two renders that overlap (a quick second
+            // tab) only the last to arrive is drawn.
+            body.Children.Clear();
             if (leaderboard)
             {
                 var refresh = new DockPanel { Margin = new Thickness(3, 4, 3, 10) };
                 // The refresh button awaits the re-render, while the species tabs below discard
-                // the task; both re-enter this method with the same body, which clears it first.
+                // the task; both re-enter this method with the same body, which it clears before drawing.
                 var button = AsyncButton("↻ Làm mới", () => RenderLeaderboardPage(body, true, species));
                 DockPanel.SetDock(button, Dock.Right);
                 refresh.Children.Add(button);
