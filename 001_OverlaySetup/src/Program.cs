@@ -18,7 +18,7 @@ public static class Program
     private const string Product = "THE-ISLE-FENDAFEN-Overlay-Native";
     private const string Exe = Product + ".exe";
     private const string Marker = "installed-files.json";
-    private const string PayloadSha256 = "fdd081e1f23e2f9058aae3a9b15941886bd118326b691c4e8b4170015c19c2d8";
+    private const string PayloadSha256 = "1ffbd460f7e31c9f2c007156939583d3f4dce30f125930802773a2023f47cb53";
     private static string RegistryPath => @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Product;
 
     [STAThread]

@@ -221,7 +221,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Nested objects are flattened into labels joined with " / ". Edits write straight into the
     /// owning JsonObject, so the root object always holds the current values. With numbers false the
-    /// top-level numbers get no box, for a caller whose colour editor already edits them.
+    /// top-level numbers get no box (nested objects are drawn with the default, true), for a caller
+    /// whose colour editor already edits them.
     /// </summary>
     static void SkinFields(Panel panel, JsonObject obj, string prefix, bool numbers = true)
     {
@@ -232,7 +233,7 @@ public partial class MainWindow : Window
             if (pair.Value is not JsonValue v) continue;
             switch (v.GetValueKind())
             {
-                case JsonValueKind.Number when numbers || prefix.Length > 0:
+                case JsonValueKind.Number when numbers:
                     {
                         var row = new StackPanel { Orientation = Orientation.Horizontal };
                         row.Children.Add(Label(label, 13, false, "#E4EBE2"));

@@ -29,7 +29,8 @@ public partial class MainWindow
             {
                 var refresh = new DockPanel { Margin = new Thickness(3, 4, 3, 10) };
                 // The refresh button awaits the re-render, while the species tabs below discard
-                // the task; both re-enter this method with the same body, which it clears before drawing.
+                // the task; both re-enter this method with the same body, which it clears before
+                // drawing.
                 var button = AsyncButton("↻ Làm mới", () => RenderLeaderboardPage(body, true, species));
                 DockPanel.SetDock(button, Dock.Right);
                 refresh.Children.Add(button);
