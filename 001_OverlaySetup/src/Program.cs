@@ -18,7 +18,7 @@ public static class Program
     private const string Product = "THE-ISLE-FENDAFEN-Overlay-Native";
     private const string Exe = Product + ".exe";
     private const string Marker = "installed-files.json";
-    private const string PayloadSha256 = "1ffbd460f7e31c9f2c007156939583d3f4dce30f125930802773a2023f47cb53";
+    private const string PayloadSha256 = "2e60e5c058dfb3f9593bbee2b0d7ba2cc0accbb8915ef1f6b6f3ea5e91c95111";
     private static string RegistryPath => @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Product;
 
     [STAThread]
