@@ -112,10 +112,10 @@ public class PortalTests(PortalFixture portal)
         var original = JsonNode.Parse(access.GetProperty("skinState").GetRawText())!.AsObject();
         var edited = (JsonObject)original.DeepClone();
         edited["skin_body_r"] = (double)original["skin_body_r"]! < .5 ? .9 : .1;
-        var preview = await api.SendRoute("skinPreview", "/app/api/user/skin/preview", new AgentApiClient.Payload<JsonObject>(edited));
+        var preview = await api.SendRoute("skinPreview", "/app/api/user/skin/preview", new ApiService.Payload<JsonObject>(edited));
         Assert.Contains("skin_body_r", preview.Text("message"));
         Assert.Equal((double)original["skin_body_r"]!, (double)(await api.CurrentSkin())!["skin_body_r"]!);
-        await api.SendRoute("skinApply", "/app/api/user/skin/apply", new AgentApiClient.Payload<JsonObject>(edited));
+        await api.SendRoute("skinApply", "/app/api/user/skin/apply", new ApiService.Payload<JsonObject>(edited));
         Assert.Equal((double)edited["skin_body_r"]!, (double)(await api.CurrentSkin())!["skin_body_r"]!);
         await api.ApplySkin("""{"skin_eyes_g":0.25}""");
         Assert.Equal(1, (int)api.LastSkinCommit!["keys"]!);

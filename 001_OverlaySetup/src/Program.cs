@@ -18,7 +18,7 @@ public static class Program
     private const string Product = "THE-ISLE-FENDAFEN-Overlay-Native";
     private const string Exe = Product + ".exe";
     private const string Marker = "installed-files.json";
-    private const string PayloadSha256 = "2e60e5c058dfb3f9593bbee2b0d7ba2cc0accbb8915ef1f6b6f3ea5e91c95111";
+    private const string PayloadSha256 = "a444408e27ee116c8337b2177112d4b95ae6cd7c769c48d97cc3e5eb0f6c2c5a";
     private static string RegistryPath => @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Product;
 
     [STAThread]
@@ -29,7 +29,7 @@ public static class Program
             // Each command-line form must match the exact argument count. Any other arguments fall
             // through to the setup window.
             if (args is ["--shortcut", var shortcut, var target]) { CreateShortcut(Path.GetFullPath(shortcut), Path.GetFullPath(target)); return 0; }
-            if (args is ["--extract", var target0]) { Install(target0, false); return 0; }
+            if (args is ["--extract", var directory]) { Install(directory, false); return 0; }
             if (args is ["--verify"]) { ValidatePayload(); return 0; }
             if (args is ["--remove", var remove]) { Remove(remove); return 0; }
             if (args is ["--uninstall"])

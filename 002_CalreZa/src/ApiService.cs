@@ -66,6 +66,8 @@ public sealed class ApiService
     }
     public async Task<JsonElement> GetRoute(string name, string path, string query = "") => await Get(await Route(name, path) + query);
     public async Task<JsonElement> SendRoute(string name, string path, object body) => await Send(await Route(name, path), body);
+    /// <summary>The body of the skin actions: the edited skin state under "state".</summary>
+    public sealed record Payload<T>(T State);
 
     async Task<JsonNode?> Skin(HttpMethod method, string action, string? json = null)
     {
@@ -99,10 +101,4 @@ public sealed class ApiService
         var scale = centimetres ? 1 : 100;
         return new PlayerState(y * scale, x * scale, z * scale, p.TryNumber("yaw", out var yaw) ? yaw : null);
     }
-}
-
-public static class AgentApiClient
-{
-    /// <summary>The body of the skin actions: the edited skin state under "state".</summary>
-    public sealed record Payload<T>(T State);
 }

@@ -60,7 +60,7 @@ public static class DesktopAuth
         string location=res.Headers.Location?.ToString()??""; if((int)res.StatusCode<300||(int)res.StatusCode>=400||location.Contains("error=",StringComparison.OrdinalIgnoreCase)) { await Reply(stream,"Backend từ chối xác minh Steam.",timeout.Token); throw new InvalidOperationException($"Steam backend callback thất bại (HTTP {(int)res.StatusCode}, {location})."); }
         string cookie="";
         // Only the first connect.sid name=value pair is kept, without its attributes.
-        if(res.Headers.TryGetValues("Set-Cookie",out var values)) foreach(var raw in values){string first2=raw.Split(';',2)[0].Trim(); if(first2.StartsWith("connect.sid=",StringComparison.OrdinalIgnoreCase)){cookie=first2;break;}}
+        if(res.Headers.TryGetValues("Set-Cookie",out var values)) foreach(var raw in values){string pair=raw.Split(';',2)[0].Trim(); if(pair.StartsWith("connect.sid=",StringComparison.OrdinalIgnoreCase)){cookie=pair;break;}}
         if(string.IsNullOrWhiteSpace(cookie)) { await Reply(stream,"Backend không trả phiên đăng nhập.",timeout.Token); throw new InvalidOperationException("Không nhận được connect.sid sau Steam callback."); }
         await Reply(stream,"Đăng nhập Steam thành công. Đang quay lại APP.",timeout.Token);
         return cookie;

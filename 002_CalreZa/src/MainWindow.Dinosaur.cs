@@ -322,14 +322,14 @@ public partial class MainWindow
         var done = arr.Count(x => x == true);
         // The card shows "PRIME" only when the flag is set and all 10 conditions are true. If the
         // flag is set but some conditions are missing, the count is shown instead.
-        var rendered = done >= 10;
-        var prime = JsonExtensions.Yes(p, "isPrimeElder") && rendered;
+        var complete = done >= 10;
+        var prime = JsonExtensions.Yes(p, "isPrimeElder") && complete;
 
         var panel = CardStack203(
             "Prime progress",
             prime
                 ? "Prime Elder da hoan thanh."
-                : rendered
+                : complete
                     ? "Da du 10 dieu kien; dang cho game xac nhan Prime Elder."
                     : "Hoan thanh 10 dieu kien Prime trong vong doi hien tai.");
 
@@ -370,12 +370,12 @@ public partial class MainWindow
 
         for (var i = 0; i < 10; i++)
         {
-            var done1 = i < arr.Length ? arr[i] : null;
+            var met = i < arr.Length ? arr[i] : null;
             var t = Label(
-                $"{(done1 == true ? "OK" : done1 == false ? "-" : "?")} {i + 1}  {Prime203[i]}",
+                $"{(met == true ? "OK" : met == false ? "-" : "?")} {i + 1}  {Prime203[i]}",
                 11,
                 false,
-                done1 == true ? "#BFE49F" : "#AEBAB3");
+                met == true ? "#BFE49F" : "#AEBAB3");
 
             // The ten conditions are laid out in two columns, 1–5 on the left and 6–10 on the
             // right, each down five rows.

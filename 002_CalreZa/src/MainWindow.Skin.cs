@@ -84,8 +84,8 @@ public partial class MainWindow
                 // available and this account is allowed; either alone is not enough.
                 bool native = bundle.TryGetProperty("capabilities", out var caps) && caps.TryGetProperty("skin", out var skin) && skin.Yes("available") && state.Yes("allowed");
                 var actions = new WrapPanel();
-                var preview = AsyncButton("Preview", async () => { var r = await api.SendRoute("skinPreview", "/app/api/user/skin/preview", new AgentApiClient.Payload<JsonObject>(root)); status.Text = r.Text("message").Length > 0 ? r.Text("message") : "Đã Preview Skin."; });
-                var apply = AsyncButton("Apply", async () => { if (!Confirm("Apply skin hiện tại vào Dino?")) return; var r = await api.SendRoute("skinApply", "/app/api/user/skin/apply", new AgentApiClient.Payload<JsonObject>(root)); status.Text = r.Text("message").Length > 0 ? r.Text("message") : "Đã Apply Skin."; });
+                var preview = AsyncButton("Preview", async () => { var r = await api.SendRoute("skinPreview", "/app/api/user/skin/preview", new ApiService.Payload<JsonObject>(root)); status.Text = r.Text("message").Length > 0 ? r.Text("message") : "Đã Preview Skin."; });
+                var apply = AsyncButton("Apply", async () => { if (!Confirm("Apply skin hiện tại vào Dino?")) return; var r = await api.SendRoute("skinApply", "/app/api/user/skin/apply", new ApiService.Payload<JsonObject>(root)); status.Text = r.Text("message").Length > 0 ? r.Text("message") : "Đã Apply Skin."; });
                 // Revert rebuilds the whole view from a fresh server read, which discards every
                 // unsent slider edit.
                 var revert = AsyncButton("Revert", ShowSkin);

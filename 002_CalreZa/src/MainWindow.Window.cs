@@ -231,7 +231,7 @@ public partial class MainWindow
         var done = false;
         try
         {
-            var reply = await api.SendRoute(route, path, new AgentApiClient.Payload<JsonObject>(_skinState));
+            var reply = await api.SendRoute(route, path, new ApiService.Payload<JsonObject>(_skinState));
             _skinNotice.Text = reply.Text("message") is { Length: > 0 } message ? message : "Đã gửi " + text + ".";
             done = true;
         }
