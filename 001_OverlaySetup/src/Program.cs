@@ -14,7 +14,7 @@ namespace OverlaySetup;
 [SuppressMessage("System.Text.Json.Reflection", "IL2026:RequiresUnreferencedCode", Justification = "Fixed offline setup package schema.")]
 public static class Program
 {
-    private static string DefaultTarget => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "THE-ISLE-FENDAFEN-Overlay-Native");
+    private static string DefaultTarget => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", Product);
     private const string Product = "THE-ISLE-FENDAFEN-Overlay-Native";
     private const string Exe = Product + ".exe";
     private const string Marker = "installed-files.json";

@@ -61,10 +61,10 @@ public static class SelfTest{
   foreach(var section in new[] {"Map","Dinosaur","Garage","Edit Skin","Voice","Teleport","Killfeed","Leaderboard","Donate","CÃƒÆ’Ã‚Â\u00A0i Ãƒâ€žÃ¢â‚¬ËœÃƒÂ¡Ã‚ÂºÃ‚Â·t","Map","Dinosaur","Map"})
   {window.Select(section);root.Measure(new Size(1240,800));root.Arrange(new Rect(0,0,1240,800));root.UpdateLayout();Check(root.Children.OfType<ContentControl>().Any(c=>c.Content!=null),"Native panel rendered: "+section);}
   Check(new System.Windows.Interop.WindowInteropHelper(window).EnsureHandle()!=IntPtr.Zero,"Native HWND created");
-  // The extended window style sits at index -20. Bit 0x20 makes it click-through and bit
-  // 0x08000000 keeps it from taking activation.
-  var mini=new MiniWindow(data,new Settings());var exStyle=NativeWindows.GetWindowLongPtr(new System.Windows.Interop.WindowInteropHelper(mini).EnsureHandle(),-20).ToInt64();
-  Check((exStyle&0x20)!=0&&(exStyle&0x08000000)!=0,"Minimap click-through and no-activate styles");mini.Close();
+  // In the extended window style, Transparent makes it click-through and NoActivate keeps it from
+  // taking activation.
+  var mini=new MiniWindow(data,new Settings());var exStyle=NativeWindows.GetWindowLongPtr(new System.Windows.Interop.WindowInteropHelper(mini).EnsureHandle(),NativeWindows.ExStyle).ToInt64();
+  Check((exStyle&NativeWindows.Transparent)!=0&&(exStyle&NativeWindows.NoActivate)!=0,"Minimap click-through and no-activate styles");mini.Close();
   // Placement uses normalized WPF DIP coordinates, restores identically through
   // settings JSON, and remains inside a secondary display's visible work area.
   var savedMiniSettings=new Settings{MiniX=.42,MiniY=.63};
